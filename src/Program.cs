@@ -46,6 +46,8 @@ namespace Update
                         var response = await dbx.Files.DownloadAsync("/" + Replace[0]);
                         Stream stream = await response.GetContentAsStreamAsync();
                         WriteFile(stream, Replace[0]);
+                        stream.Close();
+                        response.Dispose();
                         Console.WriteLine("Downloaded:   " + Replace[0]);
                     }
                     else if (!File.Exists(System.Windows.Forms.Application.StartupPath + "\\" + Replace[0]))
@@ -53,6 +55,8 @@ namespace Update
                         var response = await dbx.Files.DownloadAsync("/" + Replace[0]);
                         Stream stream = await response.GetContentAsStreamAsync();
                         WriteFile(stream, Replace[0]);
+                        stream.Close();
+                        response.Dispose();
                         Console.WriteLine("Downloaded:   " + Replace[0]);
                     }
                 }
@@ -68,6 +72,7 @@ namespace Update
         {
             var response = await dbx.Files.DownloadAsync("/Version.txt");
             string text = await response.GetContentAsStringAsync();
+            response.Dispose();
 
             List<string> files = text.Split(new string[] { "\r\n" }, StringSplitOptions.None).ToList();
             files.RemoveAt(0);
@@ -124,9 +129,9 @@ namespace Update
 
                 string[] exists = Item.Split('/');
 
-                if (exists.Length > 1 && !System.IO.Directory.Exists(System.Windows.Forms.Application.StartupPath + "\\" + exists[0]))
+                if (exists.Length > 1 && !System.IO.Directory.Exists(System.Windows.Forms.Application.StartupPath + "\\" + Path.GetDirectoryName(Item)))
                 {
-                    System.IO.Directory.CreateDirectory(System.Windows.Forms.Application.StartupPath + "\\" + exists[0]);
+                    System.IO.Directory.CreateDirectory(System.Windows.Forms.Application.StartupPath + "\\" + Path.GetDirectoryName(Item));
                 }
 
                 BinaryWriter writer = new BinaryWriter(File.Create(System.Windows.Forms.Application.StartupPath + "\\" + Item));

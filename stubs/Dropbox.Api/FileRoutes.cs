@@ -24,7 +24,7 @@ namespace Dropbox.Api.Files
         }
     }
 
-    public class DownloadResponse
+    public class DownloadResponse : IDisposable
     {
         private readonly byte[] content;
 
@@ -41,6 +41,10 @@ namespace Dropbox.Api.Files
         public Task<string> GetContentAsStringAsync()
         {
             return Task.Run(() => new StreamReader(new MemoryStream(content)).ReadToEnd());
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

@@ -47,9 +47,9 @@ namespace Update.Tests
         [Fact]
         public void OnlineDownloadsWhatVersionTxtAsksThenStartsTheEditor()
         {
-            File.WriteAllText(Path.Combine(dropbox, "Version.txt"), "1.2\r\na.txt?+\r\nb.txt?-\r\nc.txt?-\r\nsub/d.txt?+\r\n../out.txt?+\r\n");
-            Directory.CreateDirectory(Path.Combine(dropbox, "sub"));
-            foreach (string file in new[] { "a.txt", "b.txt", "c.txt", "sub/d.txt", "../out.txt" })
+            File.WriteAllText(Path.Combine(dropbox, "Version.txt"), "1.2\r\na.txt?+\r\nb.txt?-\r\nc.txt?-\r\nsub/d.txt?+\r\nsub/e/f.txt?+\r\n../out.txt?+\r\n");
+            Directory.CreateDirectory(Path.Combine(dropbox, "sub", "e"));
+            foreach (string file in new[] { "a.txt", "b.txt", "c.txt", "sub/d.txt", "sub/e/f.txt", "../out.txt" })
             {
                 File.WriteAllText(Path.Combine(dropbox, file), "new " + file);
             }
@@ -62,9 +62,10 @@ namespace Update.Tests
             Assert.Equal("old b", File.ReadAllText(Path.Combine(app, "b.txt")));
             Assert.Equal("new c.txt", File.ReadAllText(Path.Combine(app, "c.txt")));
             Assert.Equal("new sub/d.txt", File.ReadAllText(Path.Combine(app, "sub", "d.txt")));
+            Assert.Equal("new sub/e/f.txt", File.ReadAllText(Path.Combine(app, "sub", "e", "f.txt")));
             Assert.False(File.Exists(Path.Combine(app, "..", "out.txt")));
             string[] lines = output.Split('\n');
-            Assert.Equal(new[] { "Downloaded:   a.txt", "Downloaded:   c.txt", "Downloaded:   sub/d.txt" }, lines.Where(line => line.StartsWith("Downloaded:")));
+            Assert.Equal(new[] { "Downloaded:   a.txt", "Downloaded:   c.txt", "Downloaded:   sub/d.txt", "Downloaded:   sub/e/f.txt" }, lines.Where(line => line.StartsWith("Downloaded:")));
             Assert.Contains("Editor stand-in started from " + app, lines);
         }
 
