@@ -36,28 +36,28 @@ namespace Update
             foreach (string item in files)
             {
                 if (item != "") {
-                    string[] Replace = item.Split('?');
-                    if (!IsInsideStartupPath(Replace[0]))
+                    string[] parts = item.Split('?');
+                    if (!IsInsideStartupPath(parts[0]))
                     {
                         continue;
                     }
-                    if (Replace[1] == "+")
+                    if (parts[1] == "+")
                     {
-                        var response = await dbx.Files.DownloadAsync("/" + Replace[0]);
+                        var response = await dbx.Files.DownloadAsync("/" + parts[0]);
                         Stream stream = await response.GetContentAsStreamAsync();
-                        WriteFile(stream, Replace[0]);
+                        WriteFile(stream, parts[0]);
                         stream.Close();
                         response.Dispose();
-                        Console.WriteLine("Downloaded:   " + Replace[0]);
+                        Console.WriteLine("Downloaded:   " + parts[0]);
                     }
-                    else if (!File.Exists(System.Windows.Forms.Application.StartupPath + "\\" + Replace[0]))
+                    else if (!File.Exists(System.Windows.Forms.Application.StartupPath + "\\" + parts[0]))
                     {
-                        var response = await dbx.Files.DownloadAsync("/" + Replace[0]);
+                        var response = await dbx.Files.DownloadAsync("/" + parts[0]);
                         Stream stream = await response.GetContentAsStreamAsync();
-                        WriteFile(stream, Replace[0]);
+                        WriteFile(stream, parts[0]);
                         stream.Close();
                         response.Dispose();
-                        Console.WriteLine("Downloaded:   " + Replace[0]);
+                        Console.WriteLine("Downloaded:   " + parts[0]);
                     }
                 }
             }
