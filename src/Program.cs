@@ -127,9 +127,9 @@ namespace Update
                 }
                 byte[] bin = ms.ToArray();
 
-                string[] exists = Item.Split('/');
+                string[] segments = Item.Split('/');
 
-                if (exists.Length > 1 && !System.IO.Directory.Exists(System.Windows.Forms.Application.StartupPath + "\\" + Path.GetDirectoryName(Item)))
+                if (segments.Length > 1 && !System.IO.Directory.Exists(System.Windows.Forms.Application.StartupPath + "\\" + Path.GetDirectoryName(Item)))
                 {
                     System.IO.Directory.CreateDirectory(System.Windows.Forms.Application.StartupPath + "\\" + Path.GetDirectoryName(Item));
                 }
