@@ -30,7 +30,7 @@ namespace Update
         private static async void Download()
         {
             var dbx = new DropboxClient("YOUR_DROPBOX_ACCESS_TOKEN");
-            var list = await dbx.Files.ListFolderAsync(string.Empty);
+            await dbx.Files.ListFolderAsync(string.Empty);
             List<string> files = GetDownloadFiles(dbx).Result;
 
             foreach (string item in files)
